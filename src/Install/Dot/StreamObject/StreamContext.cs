@@ -1,0 +1,6 @@
+namespace Dot.StreamObject
+{
+    public class StreamContext
+    {
+    }
+}

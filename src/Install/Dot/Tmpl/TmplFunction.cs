@@ -1,0 +1,6 @@
+using System;
+
+namespace Dot.Tmpl
+{
+    public delegate String TmplFunction(Object[] args);
+}
