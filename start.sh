@@ -1,6 +1,6 @@
 #!/bin/bash
-# Builds the installer and serves web/ on 127.0.0.1:$PORT (8080): nginx in front of mono-fastcgi-server4.
-# The wizard is at /install/. Logs and the nginx config are in .run/.
+# Builds the installer, starts the SQL Server stand-in (stubs/SqlServer/setup.sh) and serves web/ on
+# 127.0.0.1:$PORT (8080): nginx in front of mono-fastcgi-server4. The wizard is at /install/. Logs are in .run/.
 set -e
 cd "$(dirname "$0")"
 PORT=${PORT:-8080}
@@ -9,6 +9,7 @@ RUN=$PWD/.run
 WEB=$PWD/web
 
 dotnet build src/Install/Install.csproj
+stubs/SqlServer/setup.sh
 mkdir -p "$RUN"
 for _Pid in "$RUN"/*.pid; do [ -f "$_Pid" ] && kill "$(cat "$_Pid")" 2>/dev/null; rm -f "$_Pid"; done
 

@@ -1,4 +1,5 @@
 using System;
+using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -7,6 +8,7 @@ using System.Web.Hosting;
 using System.Web.UI;
 
 using Ixlelin.Framework;
+using Ixlelin.Framework.Util;
 using Xunit;
 
 namespace Ixlelin.Framework.Tests
@@ -16,6 +18,11 @@ namespace Ixlelin.Framework.Tests
     {
         private String _Root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")) + "/";
         private HttpContext _Context;
+
+        // the SQL Server stand-in that stubs/SqlServer/setup.sh starts
+        private String _Database = "lnk_database_host=localhost," + (Environment.GetEnvironmentVariable("SQLSERVER_PORT") ?? "1433")
+            + "&lnk_database_username=sa&lnk_database_name=ixlelin_" + Guid.NewGuid().ToString("N");
+        private String _Password = Environment.GetEnvironmentVariable("SA_PASSWORD") ?? "Ixlelin-sa1";
 
         public InstallTests()
         {
@@ -51,14 +58,19 @@ namespace Ixlelin.Framework.Tests
 
         private String Request(String query)
         {
-            _Context = new HttpContext(new SimpleWorkerRequest("/", _Root, "install/Default.aspx", query, new StringWriter()));
+            _Context = new HttpContext(new SimpleWorkerRequest("/install", _Root, "Default.aspx", query, new StringWriter()));
             HttpContext.Current = _Context;
 
             Install _Install = new Install();
             _Install.OnInit(_Context);
 
+            // as in the web server, where Response.Redirect ends the page before it renders
             StringWriter _Writer = new StringWriter();
-            _Install.Render(new HtmlTextWriter(_Writer));
+            if (!_Context.Response.IsRequestBeingRedirected)
+            {
+                _Install.Render(new HtmlTextWriter(_Writer));
+            }
+
             return _Writer.ToString();
         }
 
@@ -114,6 +126,54 @@ namespace Ixlelin.Framework.Tests
                 _Install.Packages(new DirectoryInfo(_Root + "packages")).Select(Path.GetFileName).OrderBy(_Name => _Name, StringComparer.Ordinal));
             Assert.Empty(_Install.Packages(new FileInfo(_Root + "packages/a.zip")));
             Assert.Empty(_Install.Packages(new DirectoryInfo(_Root + "missing")));
+        }
+
+        [Fact]
+        public void DatabaseSettingOpensTheSchemaStepWithTheRightLogin()
+        {
+            String _Page = Request("lnk_Wizard_Step=databasesetting&lnk_Next_Step=Next&lnk_admin_password=a&lnk_admin_password2=a&" + _Database + "&lnk_database_password=wrong");
+            Assert.Contains("value=\"databasesetting\"", _Page);
+            Assert.Contains("password authentication failed for user \"sa\"", _Page);
+
+            _Page = Request("lnk_Wizard_Step=databasesetting&lnk_Next_Step=Next&lnk_admin_password=a&lnk_admin_password2=a&" + _Database + "&lnk_database_password=" + _Password);
+            Assert.Contains("value=\"databaseschema\"", _Page);
+        }
+
+        [Fact]
+        public void SchemaAndDataStepsInstallTheDatabase()
+        {
+            Request("lnk_Wizard_Step=databasesetting&lnk_Prev_Step=Previous&lnk_admin_user=Boss&lnk_admin_password=secret&lnk_admin_password2=secret&" + _Database + "&lnk_database_password=" + _Password);
+
+            String _Page = Request("lnk_Wizard_Step=databaseschema&lnk_Next_Step=Next");
+            Assert.Contains("value=\"databasedata\"", _Page);
+            Assert.Matches("Statements done: [1-9][0-9]*, statements failed: 0<", _Page);
+
+            _Page = Request("lnk_Wizard_Step=databasedata&lnk_Next_Step=Next");
+            Assert.Contains("value=\"final\"", _Page);
+
+            String _StrConn = (String)Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(_Root + "cfg/setting.config"))["NIX"]["ConnectionString"];
+
+            using (SqlConnection _SqlConnection = new SqlConnection(_StrConn))
+            {
+                _SqlConnection.Open();
+
+                SqlCommand _SqlCommand = new SqlCommand("select count(*) from ZNUSERTM where LOGON_ID=@id and LOGON_MD5=@md5 and LOGON_LANG=@lang", _SqlConnection);
+                _SqlCommand.Parameters.AddWithValue("@id", "Boss");
+                _SqlCommand.Parameters.AddWithValue("@md5", ZString.ComputeHash(ZString.ComputeHash("secret") + "-boss"));
+                _SqlCommand.Parameters.AddWithValue("@lang", "eng");
+                Assert.Equal(1, Convert.ToInt32(_SqlCommand.ExecuteScalar()));
+            }
+        }
+
+        [Fact]
+        public void FinalRemovesTheTemporarySettingAndLeaves()
+        {
+            Directory.CreateDirectory(_Root + "temp");
+            File.WriteAllText(_Root + "temp/setting.tmp", "{}");
+
+            Request("lnk_Wizard_Step=final&lnk_Next_Step=Next");
+            Assert.False(File.Exists(_Root + "temp/setting.tmp"));
+            Assert.Equal(302, _Context.Response.StatusCode);
         }
     }
 }
