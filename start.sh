@@ -9,9 +9,9 @@ RUN=$PWD/.run
 WEB=$PWD/web
 
 dotnet build src/Install/Install.csproj
-stubs/SqlServer/setup.sh
 mkdir -p "$RUN"
 for _Pid in "$RUN"/*.pid; do [ -f "$_Pid" ] && kill "$(cat "$_Pid")" 2>/dev/null; rm -f "$_Pid"; done
+stubs/SqlServer/setup.sh
 
 MONO_IOMAP=all setsid fastcgi-mono-server4 /applications=/:"$WEB" /socket=tcp:127.0.0.1:$FASTCGI_PORT \
     > "$RUN/fastcgi.log" 2>&1 < /dev/null & echo $! > "$RUN/fastcgi.pid"
