@@ -10,7 +10,7 @@ WEB=$PWD/web
 
 dotnet build src/Install/Install.csproj
 mkdir -p "$RUN"
-for _Pid in "$RUN"/*.pid; do [ -f "$_Pid" ] && kill "$(cat "$_Pid")" 2>/dev/null; rm -f "$_Pid"; done
+for _Pid in "$RUN"/*.pid; do [ -f "$_Pid" ] && kill "$(cat "$_Pid")" 2>/dev/null || true; rm -f "$_Pid"; done
 stubs/SqlServer/setup.sh
 
 MONO_IOMAP=all setsid fastcgi-mono-server4 /applications=/:"$WEB" /socket=tcp:127.0.0.1:$FASTCGI_PORT \

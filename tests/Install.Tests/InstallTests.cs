@@ -64,7 +64,7 @@ namespace Ixlelin.Framework.Tests
             Install _Install = new Install();
             _Install.OnInit(_Context);
 
-            // as in the web server, where Response.Redirect ends the page before it renders
+            // as install/Default.aspx joins it
             StringWriter _Writer = new StringWriter();
             if (!_Context.Response.IsRequestBeingRedirected)
             {
