@@ -7,7 +7,6 @@ using System.Web;
 using System.Web.Hosting;
 using System.Web.UI;
 
-using Ixlelin.Framework;
 using Ixlelin.Framework.Util;
 using Xunit;
 
@@ -147,6 +146,11 @@ namespace Ixlelin.Framework.Tests
             String _Page = Request("lnk_Wizard_Step=databaseschema&lnk_Next_Step=Next");
             Assert.Contains("value=\"databasedata\"", _Page);
             Assert.Matches("Statements done: [1-9][0-9]*, statements failed: 0<", _Page);
+
+            // the tables exist now: the schema fails a second time, and the step stays
+            _Page = Request("lnk_Wizard_Step=databaseschema&lnk_Next_Step=Next");
+            Assert.Contains("value=\"databaseschema\"", _Page);
+            Assert.Contains("statements failed: 1<", _Page);
 
             _Page = Request("lnk_Wizard_Step=databasedata&lnk_Next_Step=Next");
             Assert.Contains("value=\"final\"", _Page);
