@@ -141,9 +141,17 @@ namespace Ixlelin.Framework.Tests
         [Fact]
         public void SchemaAndDataStepsInstallTheDatabase()
         {
-            Request("lnk_Wizard_Step=databasesetting&lnk_Prev_Step=Previous&lnk_admin_user=Boss&lnk_admin_password=secret&lnk_admin_password2=secret&" + _Database + "&lnk_database_password=" + _Password);
+            // a separator in the database name stays part of the name
+            Request("lnk_Wizard_Step=databasesetting&lnk_Prev_Step=Previous&lnk_admin_user=Boss&lnk_admin_password=secret&lnk_admin_password2=secret&"
+                + _Database.Replace("ixlelin_", "ixlelin%3B") + "&lnk_database_password=" + _Password);
 
+            // without its script a step stays
+            File.Move(_Root + "install/sql/fms_ixlelin.sql", _Root + "schema.sql");
             String _Page = Request("lnk_Wizard_Step=databaseschema&lnk_Next_Step=Next");
+            Assert.Contains("value=\"databaseschema\"", _Page);
+            File.Move(_Root + "schema.sql", _Root + "install/sql/fms_ixlelin.sql");
+
+            _Page = Request("lnk_Wizard_Step=databaseschema&lnk_Next_Step=Next");
             Assert.Contains("value=\"databasedata\"", _Page);
             Assert.Matches("Statements done: [1-9][0-9]*, statements failed: 0<", _Page);
 
@@ -152,8 +160,19 @@ namespace Ixlelin.Framework.Tests
             Assert.Contains("value=\"databaseschema\"", _Page);
             Assert.Contains("statements failed: 1<", _Page);
 
+            File.Move(_Root + "install/sql/fms_ixlelin_data.sql", _Root + "data.sql");
+            _Page = Request("lnk_Wizard_Step=databasedata&lnk_Next_Step=Next");
+            Assert.Contains("value=\"databasedata\"", _Page);
+            File.Move(_Root + "data.sql", _Root + "install/sql/fms_ixlelin_data.sql");
+
             _Page = Request("lnk_Wizard_Step=databasedata&lnk_Next_Step=Next");
             Assert.Contains("value=\"final\"", _Page);
+
+            // installed: the wizard's steps send a visitor away and leave the settings as they are
+            String _Setting = File.ReadAllText(_Root + "cfg/setting.config");
+            Assert.Equal("", Request("lnk_Wizard_Step=databasedata&lnk_Next_Step=Next"));
+            Assert.Equal(302, _Context.Response.StatusCode);
+            Assert.Equal(_Setting, File.ReadAllText(_Root + "cfg/setting.config"));
 
             String _StrConn = (String)Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(_Root + "cfg/setting.config"))["NIX"]["ConnectionString"];
 

@@ -7,6 +7,7 @@ using System.Configuration;
 using System.Web;
 using System.Web.UI;
 
+using System.Data.Common;
 using System.Data.SqlClient;
 using System.IO;
 
@@ -166,6 +167,19 @@ namespace Ixlelin.Framework
             return value == null ? null : value.Replace("'", "''");
         }
 
+        // each value quoted where it holds a separator, so that it stays one value of its keyword
+        private string ConnectionString(string database)
+        {
+            DbConnectionStringBuilder _Builder = new DbConnectionStringBuilder();
+
+            _Builder["server"] = _VContexts.getValue("lnk_database_host");
+            _Builder["database"] = database;
+            _Builder["uid"] = _VContexts.getValue("lnk_database_username");
+            _Builder["pwd"] = _VContexts.getValue("lnk_database_password");
+
+            return _Builder.ConnectionString + ";";
+        }
+
         public bool CheckDatabaseExist()
         {
             bool _Result = false;
@@ -173,8 +187,7 @@ namespace Ixlelin.Framework
             try
             {
 
-                string _StrConn = "server=" + _VContexts.getValue("lnk_database_host") + ";database=master"
-                    + ";uid=" + _VContexts.getValue("lnk_database_username") + ";pwd=" + _VContexts.getValue("lnk_database_password") + ";";
+                string _StrConn = ConnectionString("master");
 
                 using (SqlConnection tConnection = new SqlConnection(_StrConn))
                 {
@@ -207,8 +220,7 @@ namespace Ixlelin.Framework
             {
 
                 //auto create database
-                string _StrConn = "server=" + _VContexts.getValue("lnk_database_host") + ";database=master"
-                    + ";uid=" + _VContexts.getValue("lnk_database_username") + ";pwd=" + _VContexts.getValue("lnk_database_password") + ";";
+                string _StrConn = ConnectionString("master");
 
                 using (SqlConnection tConnection = new SqlConnection(_StrConn))
                 {
@@ -238,8 +250,7 @@ namespace Ixlelin.Framework
             {
                 
 
-                string _StrConn = "server=" + _VContexts.getValue("lnk_database_host") + ";database=master"
-                    + ";uid=" + _VContexts.getValue("lnk_database_username") + ";pwd=" + _VContexts.getValue("lnk_database_password") + ";";
+                string _StrConn = ConnectionString("master");
 
                 using (SqlConnection tConnection = new SqlConnection(_StrConn))
                 {
@@ -301,36 +312,13 @@ namespace Ixlelin.Framework
             {
 
 
-
-                if (File.Exists(APP_PATH + setting_file))
-                {
-
-                    if (File.Exists(APP_PATH + setting_file + "2"))
-                    {
-                        File.Delete(APP_PATH + setting_file + "2");
-
-                    }
-
-                    File.Move(APP_PATH + setting_file, APP_PATH + setting_file + "2");
-
-                }
-
-                StreamWriter _StreamWriter = new StreamWriter(APP_PATH + setting_file, false);
+                // a file beside the settings file is written: the settings file itself stays where it is
+                StreamWriter _StreamWriter = new StreamWriter(APP_PATH + setting_file + "2", false);
 
                 _StreamWriter.WriteLine("testing");
                 _StreamWriter.Flush();
 
                 _StreamWriter.Close();
-
-                if (File.Exists(APP_PATH + setting_file))
-                {
-                    File.Delete(APP_PATH + setting_file);
-                }
-
-                if (File.Exists(APP_PATH + setting_file + "2"))
-                {
-                    File.Move(APP_PATH + setting_file + "2", APP_PATH + setting_file);
-                }
 
                 if (File.Exists(APP_PATH + setting_file + "2"))
                 {
@@ -366,8 +354,7 @@ namespace Ixlelin.Framework
 
 
 
-                string _StrConn = "server=" + _VContexts.getValue("lnk_database_host") + ";database=" + _VContexts.getValue("lnk_database_name")
-                    + ";uid=" + _VContexts.getValue("lnk_database_username") + ";pwd=" + _VContexts.getValue("lnk_database_password") + ";";
+                string _StrConn = ConnectionString(_VContexts.getValue("lnk_database_name"));
 
                 using (SqlConnection tConnection = new SqlConnection(_StrConn))
                 {
@@ -397,6 +384,8 @@ namespace Ixlelin.Framework
             }
             catch (Exception _Exception)
             {
+                SQL_ERROR = SQL_ERROR + 1;
+
                 ZZTrace.Error(ZFILE_NAME, _Exception.Message);
             }
 
@@ -405,8 +394,7 @@ namespace Ixlelin.Framework
 
         public bool ExecuteNonQuery(string sql)
         {
-            string _StrConn = "server=" + _VContexts.getValue("lnk_database_host") + ";database=" + _VContexts.getValue("lnk_database_name")
-                    + ";uid=" + _VContexts.getValue("lnk_database_username") + ";pwd=" + _VContexts.getValue("lnk_database_password") + ";";
+            string _StrConn = ConnectionString(_VContexts.getValue("lnk_database_name"));
 
             using (SqlConnection tConnection = new SqlConnection(_StrConn))
             {
@@ -451,8 +439,7 @@ namespace Ixlelin.Framework
 
                 if(SQL_ERROR == 0)
                 {
-                    string _StrConn = "server=" + _VContexts.getValue("lnk_database_host") + ";database=" + _VContexts.getValue("lnk_database_name")
-                    + ";uid=" + _VContexts.getValue("lnk_database_username") + ";pwd=" + _VContexts.getValue("lnk_database_password") + ";";
+                    string _StrConn = ConnectionString(_VContexts.getValue("lnk_database_name"));
 
                     using (SqlConnection tConnection = new SqlConnection(_StrConn))
                     {
@@ -483,6 +470,8 @@ namespace Ixlelin.Framework
             }
             catch (Exception _Exception)
             {
+                SQL_ERROR = SQL_ERROR + 1;
+
                 ZZTrace.Error(ZFILE_NAME, _Exception.Message);
             }
 
@@ -537,6 +526,13 @@ namespace Ixlelin.Framework
 
             try
             {
+                // installed once the settings file is written: only the final step, which leaves the wizard, goes on
+                if (File.Exists(APP_PATH + setting_file) && lnk_Wizard_Step != "final")
+                {
+                    objHttpContext.Response.Redirect("..");
+                    return;
+                }
+
                 if (lnk_action == "next")
                 {
 
@@ -603,8 +599,7 @@ namespace Ixlelin.Framework
                                 {
 
 
-                                    string _StrConn = "server=" + _VContexts.getValue("lnk_database_host") + ";database=" + _VContexts.getValue("lnk_database_name")
-                    + ";uid=" + _VContexts.getValue("lnk_database_username") + ";pwd=" + _VContexts.getValue("lnk_database_password") + ";";
+                                    string _StrConn = ConnectionString(_VContexts.getValue("lnk_database_name"));
 
                                     VContexts _CFG = new VContexts();
 
