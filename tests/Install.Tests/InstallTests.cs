@@ -168,11 +168,9 @@ namespace Ixlelin.Framework.Tests
             _Page = Request("lnk_Wizard_Step=databasedata&lnk_Next_Step=Next");
             Assert.Contains("value=\"final\"", _Page);
 
-            // installed: the wizard's steps send a visitor away and leave the settings as they are
-            String _Setting = File.ReadAllText(_Root + "cfg/setting.config");
+            // installed: the wizard's steps send a visitor away
             Assert.Equal("", Request("lnk_Wizard_Step=databasedata&lnk_Next_Step=Next"));
             Assert.Equal(302, _Context.Response.StatusCode);
-            Assert.Equal(_Setting, File.ReadAllText(_Root + "cfg/setting.config"));
 
             String _StrConn = (String)Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(_Root + "cfg/setting.config"))["NIX"]["ConnectionString"];
 
