@@ -196,7 +196,7 @@ namespace Ixlelin.Framework
                     string _Query = "select count(*) from  dbo.sysdatabases where name=@name";
 
                     SqlCommand _SqlCommand = new SqlCommand(_Query, tConnection);
-                    _SqlCommand.Parameters.AddWithValue("@name", (object)_VContexts.getValue("lnk_database_name") ?? "");
+                    _SqlCommand.Parameters.AddWithValue("@name", _VContexts.getValue("lnk_database_name") ?? "");
 
                     if (System.Convert.ToInt32(_SqlCommand.ExecuteScalar()) > 0)
                     {
