@@ -70,13 +70,10 @@ namespace Ixlelin.Framework
             if (File.Exists(APP_PATH + temporary_directory + "\\setting.tmp"))
             {
 
-                StringBuilder _Builder = new StringBuilder();
                 using (StreamReader _StreamReader = new StreamReader(APP_PATH + temporary_directory + "\\setting.tmp"))
                 {
-                    _Builder.Append(_StreamReader.ReadToEnd());
+                    _VContexts = new VContexts(_StreamReader.ReadToEnd());
                 }
-
-                _VContexts = new VContexts(_Builder.ToString());
             }
         }
 
@@ -762,9 +759,7 @@ namespace Ixlelin.Framework
 
             try
             {
-                StringBuilder _Builder = new StringBuilder();
-
-                _Builder = ZZGeneral.ReadStream(APP_PATH + "system\\templates\\Install.tpl");
+                StringBuilder _Builder = ZZGeneral.ReadStream(APP_PATH + "system\\templates\\Install.tpl");
 
                 TmplManager _TmplManager = TmplManager.FromString(_Builder.ToString());
 
