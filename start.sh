@@ -39,4 +39,5 @@ http {
 }
 CONF
 nginx -c "$RUN/nginx.conf"
+for _Try in $(seq 30); do (exec 3<> /dev/tcp/127.0.0.1/$FASTCGI_PORT) 2> /dev/null && break; sleep 1; done
 echo "The wizard: http://127.0.0.1:$PORT/install/"
